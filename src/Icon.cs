@@ -167,7 +167,7 @@ namespace WelbeBex.Icons {
 					maxDpiY = Math.Max(maxDpiY, dpiY);
 				}
 
-				return (maxDpiX / 96, maxDpiX / 96);
+				return (maxDpiX / 96, maxDpiY / 96);
 			}
 			catch {
 				return (1, 1);
