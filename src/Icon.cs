@@ -90,8 +90,7 @@ namespace WelbeBex.Icons {
 		}
 
 		static BitmapSource ImageNative(IIconSource source, char codepoint, int size, Color colour) {
-			var screenScale = GetScreenScale();
-			var effectiveScale = (screenScale.scaleX, screenScale.scaleY);
+			var effectiveScale = GetScreenScale();
 			var effectiveDpi = (96.0 * effectiveScale.scaleX, 96.0 * effectiveScale.scaleY);
 
 			var gtf = LoadTypeface(source);
