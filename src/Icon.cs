@@ -3,16 +3,12 @@ using System.IO;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Media;
-using System.Windows.Interop;
-using System.Security;
-using System.Security.Permissions;
 using System.IO.Packaging;
 using System.Threading;
 using System.Windows.Media.Imaging;
 using System.Runtime.InteropServices;
 using System.Globalization;
 using System.Linq;
-using System.Collections.Concurrent;
 
 namespace WelbeBex.Icons {
 	public static class Icon {
